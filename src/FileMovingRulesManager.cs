@@ -247,7 +247,7 @@ namespace NationalInstruments.Skyline.FileMoving
                 // success.
                 VerifyIdListNotEmpty(request.Ids);
 
-                int deletedListCount = _databaseClient.DeleteRules(request.Ids);
+                long deletedListCount = _databaseClient.DeleteRules(request.Ids);
 
                 // Example: three ids with only two deleted gives a partial-delete error. Duplicate
                 // ids in the request also give this error when fewer distinct rules are deleted.
@@ -305,7 +305,7 @@ namespace NationalInstruments.Skyline.FileMoving
 
                 VerifyIdListNotEmpty(request.Ids);
 
-                int modifiedCount = _databaseClient.SetRulesStatus(request.Ids, request.Status);
+                long modifiedCount = _databaseClient.SetRulesStatus(request.Ids, request.Status);
 
                 // This compares the modified count, so an id whose rule already has the requested
                 // status may also count as missing and give a partial-status error.

@@ -1,4 +1,3 @@
-using NationalInstruments.Skyline.Breaker;
 using NationalInstruments.Skyline.FileIngestion.FileIngestionMessages;
 using System;
 using System.Collections.Generic;
@@ -49,7 +48,7 @@ namespace NationalInstruments.Skyline.FileMoving
 
         [ImportingConstructor]
         public FileMovingService([Import] ManualResetEvent shutdownEvent)
-            : base(Name, shutdownEvent)
+            : base(GetServiceBuilder(), shutdownEvent)
         {
             // The callback is registered before Initialize is called, so that it is in place when
             // the subscriber starts.

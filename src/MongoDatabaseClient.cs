@@ -78,9 +78,7 @@ namespace NationalInstruments.Skyline.FileMoving
 
         public void Replace(string id, FileMovingRuleModel newRule)
         {
-            // id.ToList() splits the string into characters, so the filter is built from those
-            // characters.
-            var filter = MongoHelper.BuildMongoDbIdsFilter<FileMovingRuleModel>(id.ToList());
+            var filter = MongoHelper.BuildMongoDbIdsFilter<FileMovingRuleModel>(new List<string> { id });
             var result = _rulesCollection.ReplaceOne(filter, newRule);
 
             if (result.MatchedCount == 0)
