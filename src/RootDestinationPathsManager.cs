@@ -12,10 +12,14 @@ namespace NationalInstruments.Skyline.FileMoving
     {
         private ConcurrentDictionary<string, FileMovingRootDestinationPathModel> _rootPaths;
         private bool _initialized;
+        // Held so that the watcher, which nothing else keeps, is not collected and goes on raising
+        // events.
+        private readonly IRootDestinationPathsWatcher _destinationRootPathsWatcher;
 
         public RootDestinationPathsManager(IRootDestinationPathsWatcher destinationRootPathsWatcher)
         {
             _rootPaths = new ConcurrentDictionary<string, FileMovingRootDestinationPathModel>();
+            _destinationRootPathsWatcher = destinationRootPathsWatcher;
 
             // Handlers are attached before the existing paths are loaded, so changes during
             // loading are not missed. The handlers wait on _initialized until the initial load has

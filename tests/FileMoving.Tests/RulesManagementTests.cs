@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -96,6 +97,9 @@ namespace NationalInstruments.Skyline.FileMoving.Tests
             Dictionary<string, string> Roots() => ((JArray)_host.Send("FileMovingRuleGetAllowedRootDestinationPathsRequest", ViewerKey, new { })["RootDestinationPaths"])
                 .ToDictionary(root => (string)root["Id"], root => (string)root["DisplayName"]);
 
+            // The watchers must outlive a collection.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Assert.Equal("Root", Roots()[_host.RootId]);
             _host.WriteRoot("extra.json", "Extra", Path.Combine(Home, "Extra"));
             Eventually(() => Roots().GetValueOrDefault(extra) == "Extra");
