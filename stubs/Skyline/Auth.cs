@@ -130,6 +130,9 @@ namespace NationalInstruments.Skyline.SkylineUtilities.Auth
     internal static class ApiKeyStore
     {
         public const string SectionName = "ApiKeys";
+        // Read once, on the first key that is looked up.
+        private static readonly Lazy<Dictionary<string, string>> ConfiguredKeys = new Lazy<Dictionary<string, string>>(
+            () => ConfigurationManagerService.GetSection(ConfigurationManagerService.ReadSections(new List<string> { SectionName }), SectionName));
         private static readonly ConcurrentDictionary<string, IEnumerable<AuthPolicy>> SessionKeys = new ConcurrentDictionary<string, IEnumerable<AuthPolicy>>();
 
         /// <summary>
@@ -145,8 +148,7 @@ namespace NationalInstruments.Skyline.SkylineUtilities.Auth
             {
                 return policies;
             }
-            var keys = ConfigurationManagerService.GetSection(ConfigurationManagerService.ReadSections(new List<string> { SectionName }), SectionName);
-            if (keys == null || !keys.TryGetValue(apiKey, out var actions))
+            if (ConfiguredKeys.Value == null || !ConfiguredKeys.Value.TryGetValue(apiKey, out var actions))
             {
                 return null;
             }

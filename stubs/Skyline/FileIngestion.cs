@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
@@ -165,14 +166,9 @@ namespace NationalInstruments.Skyline.FileIngestion.FileIngestionMessages
         {
             var request = message.ToMessage<FileGetServerPathRequest>();
             var directory = Path.Combine(StorageDirectory, request.Id ?? string.Empty);
-            string path = null;
-            if (!string.IsNullOrEmpty(request.Id) && Directory.Exists(directory))
-            {
-                foreach (var file in Directory.EnumerateFiles(directory))
-                {
-                    path = file;
-                }
-            }
+            var path = !string.IsNullOrEmpty(request.Id) && Directory.Exists(directory)
+                ? Directory.EnumerateFiles(directory).FirstOrDefault()
+                : null;
             PublishResponse(new FileGetServerPathResponse(request, path));
         }
 
