@@ -78,8 +78,8 @@ namespace NationalInstruments.Skyline.FileMoving
 
         public override int GetHashCode()
         {
-            // Throws if DisplayName or Path is null, as on models built for deleted files.
-            return Id.GetHashCode() ^ DisplayName.GetHashCode() ^ Path.GetHashCode();
+            // Null fields, as on models built for deleted files, hash as 0, matching Equals.
+            return (Id?.GetHashCode() ?? 0) ^ (DisplayName?.GetHashCode() ?? 0) ^ (Path?.GetHashCode() ?? 0);
         }
     }
 }

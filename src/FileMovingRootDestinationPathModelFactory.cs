@@ -71,9 +71,9 @@ namespace NationalInstruments.Skyline.FileMoving
         [SuppressMessage("Globalization", "CA1305:Specify IFormatProvider", Justification = "Suppressed to enable code analysis ruleset. Evaluate and potentially fix.")]
         private static string ComputeMD5Hash(string input)
         {
-            // ASCII encoding turns non-ASCII characters into '?', so two names that differ only
-            // there share an id.
-            byte[] byteInput = Encoding.ASCII.GetBytes(input);
+            // UTF-8 keeps non-ASCII characters distinct and gives ASCII names the same bytes as
+            // before.
+            byte[] byteInput = Encoding.UTF8.GetBytes(input);
             var md5 = new MD5Digest();
             md5.BlockUpdate(byteInput, 0, byteInput.Length);
             var digest = new byte[md5.GetDigestSize()];

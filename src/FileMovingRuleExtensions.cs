@@ -32,14 +32,14 @@ namespace NationalInstruments.Skyline.FileMoving
         /// <summary>
         /// All present criteria are ANDed; a rule with no criteria set matches every file.
         /// </summary>
-        public static bool Matches(this FileMovingRuleModel rule, FileIngestionMetadata metadata)
+        public static bool Matches(this FileMovingRuleModel rule, FileIngestionMetadata metadata, string filePath)
         {
             var match = true;
 
-            // A rule carrying a path query never matches, whatever its other criteria say.
+            // The path query is checked against the file's path on the server.
             if (rule.RuleMatchingMetadata.PathQuery != null)
             {
-                match = false;
+                match &= Matches(rule.RuleMatchingMetadata.PathQuery, filePath);
             }
 
             if (rule.RuleMatchingMetadata.IdQuery != null)

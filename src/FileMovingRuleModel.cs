@@ -173,12 +173,12 @@ namespace NationalInstruments.Skyline.FileMoving
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            // Unlike Equals, this throws NullReferenceException when any reference field is null.
-            return Id.GetHashCode() ^
-                RuleName.GetHashCode() ^
-                RuleMatchingMetadata.GetHashCode() ^
-                RootDestinationPathId.GetHashCode() ^
-                DestinationPathRelativeToRoot.GetHashCode() ^
+            // Like Equals, this tolerates null reference fields, which hash as 0.
+            return (Id?.GetHashCode() ?? 0) ^
+                (RuleName?.GetHashCode() ?? 0) ^
+                (RuleMatchingMetadata?.GetHashCode() ?? 0) ^
+                (RootDestinationPathId?.GetHashCode() ?? 0) ^
+                (DestinationPathRelativeToRoot?.GetHashCode() ?? 0) ^
                 DeleteOriginal.GetHashCode() ^
                 ReplaceInvalidChars.GetHashCode() ^
                 Enabled.GetHashCode() ^

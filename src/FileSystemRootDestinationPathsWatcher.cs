@@ -68,9 +68,8 @@ namespace NationalInstruments.Skyline.FileMoving
             var rootPath = ParseRootDestinationPath(e.FullPath);
             if (rootPath != null)
             {
-                // Raised without a null check, so a subscriber must be attached before any file
-                // event arrives.
-                NewRootPath(this, new RootDestinationPathEventArgs(rootPath));
+                // Events that arrive before a handler is attached are dropped.
+                NewRootPath?.Invoke(this, new RootDestinationPathEventArgs(rootPath));
             }
         }
 
@@ -80,7 +79,7 @@ namespace NationalInstruments.Skyline.FileMoving
 
             if (rootPath != null)
             {
-                ChangedRootPath(this, new RootDestinationPathEventArgs(rootPath));
+                ChangedRootPath?.Invoke(this, new RootDestinationPathEventArgs(rootPath));
             }
         }
 
@@ -89,7 +88,7 @@ namespace NationalInstruments.Skyline.FileMoving
             // The file is gone, so only its name is used to rebuild the id for removal.
             var rootPath = FileMovingRootDestinationPathModelFactory.CreateFromRootPathFile(e.Name, null);
 
-            RemovedRootPath(this, new RootDestinationPathEventArgs(rootPath));
+            RemovedRootPath?.Invoke(this, new RootDestinationPathEventArgs(rootPath));
         }
 
         private void OnRenamedRootPath(object sender, RenamedEventArgs e)

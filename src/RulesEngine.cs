@@ -43,7 +43,7 @@ namespace NationalInstruments.Skyline.FileMoving
                     // An unknown root id throws KeyNotFoundException, a SystemException, so only
                     // that rule is skipped.
                     string rootDestinationPath = rootPathsById[rule.RootDestinationPathId].Path;
-                    if (rule.Matches(fileMetadata))
+                    if (rule.Matches(fileMetadata, filePath))
                     {
                         string sanitizedFileName = originalFileName;
                         if (rule.ReplaceInvalidChars)

@@ -40,10 +40,12 @@ namespace NationalInstruments.Skyline.FileMoving.Tests
         {
             var test = Guid.NewGuid().ToString("N");
             _host.CreateRule(_host.Rule("copy", "<Lab>/<Year>", enabled: true, query: MatchingTest(test)));
+            _host.CreateRule(_host.Rule("by path", test + "/path", enabled: true, query: new { PathQuery = new { Value = Path.DirectorySeparatorChar + "COPIED.csv", Operation = "Contains" } }));
 
             var id = Upload("copied.csv", new Dictionary<string, string> { ["Test"] = test, ["Lab"] = test });
 
             Assert.Equal("content of copied.csv", File.ReadAllText(Path.Combine(_host.Archive, test, DateTime.UtcNow.Year.ToString(), "copied.csv")));
+            Assert.True(File.Exists(Path.Combine(_host.Archive, test, "path", "copied.csv")));
             Assert.NotNull(StoredPath(id));
         }
 

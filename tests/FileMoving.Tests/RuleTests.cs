@@ -5,12 +5,14 @@ using System.Linq;
 using NationalInstruments.Skyline.FileIngestion.FileIngestionMessages;
 using NationalInstruments.Skyline.FileMoving.Errors;
 using NationalInstruments.Skyline.FileMoving.FileIngestionObjects;
+using NationalInstruments.Skyline.MessageBus.Interfaces;
 using Xunit;
 
 namespace NationalInstruments.Skyline.FileMoving.Tests
 {
     public class RuleTests
     {
+        private const string Source = "/srv/Lab1/Data.csv";
         private static readonly string Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "filemoving-rules-" + Guid.NewGuid().ToString("N"))).FullName;
 
         private static FileIngestionMetadata File(string name = "Data.csv")
@@ -37,7 +39,7 @@ namespace NationalInstruments.Skyline.FileMoving.Tests
         {
             var query = new FileMetadataQuery { ExtensionQuery = new StringQueryEntry { Value = value, Operation = operation } };
 
-            Assert.Equal(matches, Rule(query).Matches(File()));
+            Assert.Equal(matches, Rule(query).Matches(File(), Source));
         }
 
         [Theory]
@@ -52,25 +54,26 @@ namespace NationalInstruments.Skyline.FileMoving.Tests
             var size = new FileMetadataQuery { SizeMinQuery = new IntQueryEntry { Value = value, Operation = operation } };
             var date = new FileMetadataQuery { StartDate = new DateQueryEntry { Value = new DateTime(2026, 3, 5).AddDays(value - 100), Operation = operation } };
 
-            Assert.Equal(matches, Rule(size).Matches(File()));
-            Assert.Equal(matches, Rule(date).Matches(File()));
+            Assert.Equal(matches, Rule(size).Matches(File(), Source));
+            Assert.Equal(matches, Rule(date).Matches(File(), Source));
         }
 
         [Fact]
-        public void CriteriaAreAndedAndSomeNeverMatch()
+        public void CriteriaAreAnded()
         {
             var lab = new StringQueryEntry { Key = "Lab", Value = "a:b", Operation = QueryOperator.Contains };
             var missing = new StringQueryEntry { Key = "Missing", Value = "x", Operation = QueryOperator.IsNot };
             var extension = new StringQueryEntry { Value = ".csv", Operation = QueryOperator.IsExactly };
             var small = new IntQueryEntry { Value = 50, Operation = QueryOperator.IsLess };
 
-            Assert.True(Rule(new FileMetadataQuery()).Matches(File()));
-            Assert.True(Rule(new FileMetadataQuery { PropertiesQuery = new List<StringQueryEntry> { lab }, ExtensionQuery = extension }).Matches(File()));
-            Assert.False(Rule(new FileMetadataQuery { ExtensionQuery = extension, SizeMaxQuery = small }).Matches(File()));
-            Assert.False(Rule(new FileMetadataQuery { PropertiesQuery = new List<StringQueryEntry> { missing } }).Matches(File()));
-            Assert.False(Rule(new FileMetadataQuery { ExtensionQuery = extension }).Matches(File(null)));
-            Assert.False(Rule(new FileMetadataQuery { PathQuery = extension }).Matches(File()));
-            Assert.Throws<ArgumentOutOfRangeException>(() => Rule(new FileMetadataQuery { IdQuery = new StringQueryEntry { Value = "f", Operation = QueryOperator.IsLess } }).Matches(File()));
+            Assert.True(Rule(new FileMetadataQuery()).Matches(File(), Source));
+            Assert.True(Rule(new FileMetadataQuery { PropertiesQuery = new List<StringQueryEntry> { lab }, ExtensionQuery = extension }).Matches(File(), Source));
+            Assert.False(Rule(new FileMetadataQuery { ExtensionQuery = extension, SizeMaxQuery = small }).Matches(File(), Source));
+            Assert.False(Rule(new FileMetadataQuery { PropertiesQuery = new List<StringQueryEntry> { missing } }).Matches(File(), Source));
+            Assert.False(Rule(new FileMetadataQuery { ExtensionQuery = extension }).Matches(File(null), Source));
+            Assert.True(Rule(new FileMetadataQuery { PathQuery = new StringQueryEntry { Value = "/lab1/", Operation = QueryOperator.Contains }, ExtensionQuery = extension }).Matches(File(), Source));
+            Assert.False(Rule(new FileMetadataQuery { PathQuery = extension }).Matches(File(), Source));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Rule(new FileMetadataQuery { IdQuery = new StringQueryEntry { Value = "f", Operation = QueryOperator.IsLess } }).Matches(File(), Source));
         }
 
         [Fact]
@@ -163,6 +166,28 @@ namespace NationalInstruments.Skyline.FileMoving.Tests
             Assert.Equal(FileMovingRootDestinationPathModelFactory.CreateFromRootPathFile("r.json", null).Id, root.Id);
             Assert.Throws<RootDestinationPathsConfigurationException>(() => FileMovingRootDestinationPathModelFactory.CreateFromRootPathFile("r.json", "{bad"));
             Assert.Throws<InvalidRootPathJsonException>(() => FileMovingRootDestinationPathModelFactory.CreateFromRootPathFile("r.json", "{\"Path\": \"\"}"));
+        }
+
+        [Fact]
+        public void ModelsWithUnsetFieldsCanBeHashed()
+        {
+            Assert.Single(new HashSet<FileMovingRootDestinationPathModel> { FileMovingRootDestinationPathModelFactory.CreateFromRootPathFile("r.json", null) });
+            Assert.Single(new HashSet<FileMovingRuleModel> { new FileMovingRuleModel(new FileMovingRule()) });
+        }
+
+        [Fact]
+        public void AWatcherDropsEventsThatComeBeforeItsHandlers()
+        {
+            var directory = Directory.CreateDirectory(Path.Combine(Root, "watched")).FullName;
+            using var watcher = new FileSystemRootDestinationPathsWatcher(directory, new ConsoleTraceLogger("test"));
+            System.IO.File.WriteAllText(Path.Combine(directory, "early.json"), "{\"Path\": \"early\"}");
+            System.IO.File.Delete(Path.Combine(directory, "early.json"));
+            System.Threading.Thread.Sleep(500);
+
+            var added = new List<string>();
+            watcher.NewRootPath += (sender, args) => added.Add(args.RootPath.Path);
+            System.IO.File.WriteAllText(Path.Combine(directory, "late.json"), "{\"Path\": \"late\"}");
+            HostFixture.Eventually(() => added.Count > 0);
         }
     }
 }
