@@ -185,7 +185,10 @@ namespace NationalInstruments.Skyline.FileMoving.Tests
             System.Threading.Thread.Sleep(500);
 
             var added = new List<string>();
-            watcher.NewRootPath += (sender, args) => added.Add(args.RootPath.Path);
+            // The file is created empty and then written, so its content may come with the change event.
+            EventHandler<RootDestinationPathEventArgs> add = (sender, args) => added.Add(args.RootPath.Path);
+            watcher.NewRootPath += add;
+            watcher.ChangedRootPath += add;
             System.IO.File.WriteAllText(Path.Combine(directory, "late.json"), "{\"Path\": \"late\"}");
             HostFixture.Eventually(() => added.Count > 0);
         }
