@@ -42,8 +42,8 @@ namespace NationalInstruments.Skyline.FileMoving
             {
                 try
                 {
-                    var octAssetPath = CopyFileToDestinationPath(destination.DestinationFileName, fileAction.SourcePath, destination.DestinationPath, destination.ConflictResolutionOption);
-                    _successfullyExecutedActions.Add($"Rule {destination.TriggerSource} has been applied on file {destination.DestinationFileName} and it has been copied to {octAssetPath}.");
+                    var destinationFilePath = CopyFileToDestinationPath(destination.DestinationFileName, fileAction.SourcePath, destination.DestinationPath, destination.ConflictResolutionOption);
+                    _successfullyExecutedActions.Add($"Rule {destination.TriggerSource} has been applied on file {destination.DestinationFileName} and it has been copied to {destinationFilePath}.");
                 }
                 catch (FileMoveFailedException e)
                 {
