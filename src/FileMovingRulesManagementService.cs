@@ -61,8 +61,8 @@ namespace NationalInstruments.Skyline.FileMoving
                 var databaseClient = new MongoDatabaseClient(this.TraceLogger);
                 // The root paths watcher reads the allowed root destinations from the service's
                 // configuration directory.
-                var RootDestinationPathsWatcher = new FileSystemRootDestinationPathsWatcher(ConfigurationHelper.FileMovingServiceConfigurationDirectory, this.TraceLogger);
-                _fileMovingRulesManager = new FileMovingRulesManager(databaseClient, new RootDestinationPathsManager(RootDestinationPathsWatcher), this.TraceLogger);
+                var rootDestinationPathsWatcher = new FileSystemRootDestinationPathsWatcher(ConfigurationHelper.FileMovingServiceConfigurationDirectory, this.TraceLogger);
+                _fileMovingRulesManager = new FileMovingRulesManager(databaseClient, new RootDestinationPathsManager(rootDestinationPathsWatcher), this.TraceLogger);
                 return _fileMovingRulesManager.TrySetConfiguration(sections);
             }
             catch (Errors.RootDestinationPathsConfigurationException e)
