@@ -45,7 +45,7 @@ namespace NationalInstruments.Skyline.FileMoving
             // Each request type is bound to its handler before Initialize starts the service.
             RegisterWorkSubscriberCallback(typeof(FileMovingRuleCreateRequest), OnCreateRuleRequest);
             RegisterWorkSubscriberCallback(typeof(FileMovingRuleUpdateRequest), OnUpdateRuleRequest);
-            RegisterWorkSubscriberCallback(typeof(FileMovingRuleListRulesRequest), OnListRulesRulesRequest);
+            RegisterWorkSubscriberCallback(typeof(FileMovingRuleListRulesRequest), OnListRulesRequest);
             RegisterWorkSubscriberCallback(typeof(FileMovingRuleDeleteRoutedMessage), OnDeleteRuleRequest);
             RegisterWorkSubscriberCallback(typeof(FileMovingRuleGetAllowedRootDestinationPathsRequest), OnGetAllowedRootDestinationPathsRequest);
             RegisterWorkSubscriberCallback(typeof(FileMovingRuleSetStatusRoutedMessage), OnSetRulesStatusRequest);
@@ -88,10 +88,10 @@ namespace NationalInstruments.Skyline.FileMoving
             PublishResponse(response);
         }
 
-        private void OnListRulesRulesRequest(GenericMessage message)
+        private void OnListRulesRequest(GenericMessage message)
         {
             var ruleRequest = message.ToFileMovingRuleListRulesRequest();
-            var response = _fileMovingRulesManager.ListRulesRulesRequest(ruleRequest);
+            var response = _fileMovingRulesManager.ListRulesRequest(ruleRequest);
             PublishResponse(response);
         }
 

@@ -195,7 +195,7 @@ namespace NationalInstruments.Skyline.FileMoving
             }
         }
 
-        public FileMovingRuleListRulesResponse ListRulesRulesRequest(FileMovingRuleListRulesRequest request)
+        public FileMovingRuleListRulesResponse ListRulesRequest(FileMovingRuleListRulesRequest request)
         {
             try
             {

@@ -17,7 +17,7 @@ namespace NationalInstruments.Skyline.FileMoving
 
         FileMovingRuleUpdateResponse UpdateRuleRequest(FileMovingRuleUpdateRequest request);
 
-        FileMovingRuleListRulesResponse ListRulesRulesRequest(FileMovingRuleListRulesRequest request);
+        FileMovingRuleListRulesResponse ListRulesRequest(FileMovingRuleListRulesRequest request);
 
         /// <summary>
         /// Delete and set-status return only an Error. A partial result is reported through its own
