@@ -1,5 +1,4 @@
 using NationalInstruments.Skyline.DataStore.Core;
-using NationalInstruments.Skyline.FileMoving;
 using NationalInstruments.Skyline.FileMoving.Errors;
 using NationalInstruments.Skyline.FileMoving.FileIngestionObjects;
 using NationalInstruments.Skyline.FileMoving.FileMovingRulesManagementMessages;
@@ -100,7 +99,7 @@ namespace NationalInstruments.Skyline.FileMoving
 
                 // A new id is generated here rather than taken from the request, so a client
                 // cannot choose the id of a created rule.
-                var model = new FileMovingRuleModel(new MongoDB.Bson.BsonObjectId(MongoDB.Bson.ObjectId.GenerateNewId()).ToString(),
+                var model = new FileMovingRuleModel(MongoDB.Bson.ObjectId.GenerateNewId().ToString(),
                     request.RuleName,
                     request.RuleMatchingMetadata,
                     request.RootDestinationPathId,
@@ -264,13 +263,13 @@ namespace NationalInstruments.Skyline.FileMoving
             catch (InvalidObjectIdException e)
             {
                 var error = new Error(FileMovingServiceErrorCodes.FileMovingServiceInvalidIdFormat, e.ObjectId);
-                _traceLogger.Error("{0} {1}", error, e.ToString() ?? string.Empty);
+                _traceLogger.Error("{0} {1}", error, e.ToString());
                 return error;
             }
             catch (Exception e) when (e is SkylineException || e is MongoDB.Driver.MongoException)
             {
                 var error = new Error(FileMovingServiceErrorCodes.FileMovingServiceDeleteFailed);
-                _traceLogger.Error("{0} {1}", error, e.ToString() ?? string.Empty);
+                _traceLogger.Error("{0} {1}", error, e.ToString());
                 return error;
             }
         }
@@ -321,13 +320,13 @@ namespace NationalInstruments.Skyline.FileMoving
             catch (InvalidObjectIdException e)
             {
                 var error = new Error(FileMovingServiceErrorCodes.FileMovingServiceInvalidIdFormat, e.ObjectId);
-                _traceLogger.Error("{0} {1}", error, e.ToString() ?? string.Empty);
+                _traceLogger.Error("{0} {1}", error, e.ToString());
                 return error;
             }
             catch (Exception e) when (e is SkylineException || e is MongoDB.Driver.MongoException)
             {
                 var error = new Error(FileMovingServiceErrorCodes.FileMovingServiceSetRulesStatusFailed);
-                _traceLogger.Error("{0} {1}", error, e.ToString() ?? string.Empty);
+                _traceLogger.Error("{0} {1}", error, e.ToString());
                 return error;
             }
         }

@@ -55,20 +55,17 @@ namespace NationalInstruments.Skyline.FileMoving
                 find.Sort(sort);
             }
 
-            var rules = find.Skip(skip).Limit(take).ToList();
-            return rules;
+            return find.Skip(skip).Limit(take).ToList();
         }
 
         public IEnumerable<FileMovingRuleModel> GetAllRules()
         {
-            var rules = _rulesCollection.Find(new BsonDocument()).ToList();
-            return rules;
+            return _rulesCollection.Find(new BsonDocument()).ToList();
         }
 
         public IEnumerable<FileMovingRuleModel> GetEnabledRules()
         {
-            var rules = _rulesCollection.Find(x => x.Enabled).ToList();
-            return rules;
+            return _rulesCollection.Find(x => x.Enabled).ToList();
         }
 
         public void InsertRule(FileMovingRuleModel rule)
